@@ -196,11 +196,7 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) { this.width = width; this.height = height; pixels = new Color32[width * height]; }
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
 
-        public void SetPixels32(Color32[] colors)
-        {
-            if (colors.Length != width * height) throw new ArgumentException("The pixel count is not width * height.");
-            pixels = (Color32[])colors.Clone();
-        }
+        public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
 
         // There is no graphics device to upload to, so the pixels stay as they are.
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -243,8 +239,8 @@ namespace UnityEngine
     }
 
     public enum TextureFormat { RGBA32 = 4 }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Clamp = 1 }
+    public enum FilterMode { Bilinear = 1 }
 
     public static class Application
     {
